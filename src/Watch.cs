@@ -17,10 +17,12 @@ namespace TellaDor.AudioCapture
         {
             long target;
             uint owner;
-            if (args.Length != 4 || !long.TryParse(args[1], out target) || !uint.TryParse(args[3], out owner))
+            int count = args[0] == "--watch-window" ? 3 : 4;
+            if (args.Length != count || !long.TryParse(args[1], out target) || !uint.TryParse(args[count - 1], out owner))
             {
-                // Exits with code 2 when the argument count is not four or the target or owner
-                // does not parse; the Y argument is not validated and falls back to 0.
+                // Exits with code 2 when the argument count is not three for the window mode and four
+                // otherwise, or the target or owner does not parse; the Y argument is not validated and
+                // falls back to 0.
                 return Fail("usage: --watch-screen X Y OWNPID | --watch-window HWND OWNPID");
             }
             bool screen = args[0] == "--watch-screen";
