@@ -185,7 +185,6 @@ void *MonitorFromPoint(POINT pt, uint32_t flags)
         if (best < 0 || dx * dx + dy * dy < best) { best = dx * dx + dy * dy; nearest = i + 1; }
     }
     if (flags == 2) return (void *)nearest; /* MONITOR_DEFAULTTONEAREST */
-    if (flags == 1 && d.monitor_count) return (void *)1; /* MONITOR_DEFAULTTOPRIMARY */
     return NULL;
 }
 
@@ -492,10 +491,7 @@ uint32_t WaitForSingleObject(void *handle, uint32_t milliseconds)
     if (deadline.tv_nsec >= 1000000000L) { deadline.tv_sec++; deadline.tv_nsec -= 1000000000L; }
     pthread_mutex_lock(&e->lock);
     int timed_out = 0;
-    while (!e->set && !timed_out) {
-        if (milliseconds == 0xFFFFFFFF) pthread_cond_wait(&e->changed, &e->lock); /* INFINITE */
-        else timed_out = pthread_cond_timedwait(&e->changed, &e->lock, &deadline) != 0;
-    }
+    while (!e->set && !timed_out) timed_out = pthread_cond_timedwait(&e->changed, &e->lock, &deadline) != 0;
     int signaled = e->set;
     if (signaled && !e->manual) e->set = 0;
     pthread_mutex_unlock(&e->lock);
