@@ -28,7 +28,6 @@ typedef int32_t HRESULT;
 #define AUDCLNT_BUFFERFLAGS_SILENT 0x2
 
 static const GUID IID_IUnknown = {0x00000000, 0x0000, 0x0000, {0xC0, 0, 0, 0, 0, 0, 0, 0x46}};
-static const GUID IID_IAgileObject = {0x94EA2B94, 0xE9CC, 0x49E0, {0xC0, 0xFF, 0xEE, 0x64, 0xCA, 0x8F, 0x5B, 0x90}};
 static const GUID IID_IAudioClient = {0x1CB9AD4C, 0xDBFA, 0x4C32, {0xB1, 0x78, 0xC2, 0xF5, 0x68, 0xA7, 0x03, 0xB2}};
 static const GUID IID_IAudioCaptureClient = {0xC8ADBD64, 0xE71E, 0x48A0, {0xA4, 0xDE, 0x18, 0x5C, 0x39, 0x5C, 0xD3, 0x17}};
 static const GUID IID_IActivateAudioInterfaceAsyncOperation =
@@ -36,7 +35,6 @@ static const GUID IID_IActivateAudioInterfaceAsyncOperation =
 
 /* From the desktop stand-in. */
 int stub_audio_sources(uint32_t pid, int exclude, char files[][512], int max);
-void *CreateEventW(void *attributes, int32_t manual, int32_t initial, const uint16_t *name);
 int32_t SetEvent(void *handle);
 
 #define FRAMES 480 /* 10 ms at 48 kHz */
@@ -69,6 +67,17 @@ static int same(const GUID *a, const GUID *b) { return !memcmp(a, b, sizeof *a);
 
 static uint32_t add_ref(struct object *o) { return __atomic_add_fetch(&o->refs, 1, __ATOMIC_SEQ_CST); }
 
+/* Hands out the object for IUnknown and its own interface, counted through its own AddRef. */
+static HRESULT query(struct object *o, const GUID *iid, const GUID *own, void **out)
+{
+    if (!out) return E_POINTER;
+    *out = NULL;
+    if (!same(iid, &IID_IUnknown) && !same(iid, own)) return E_NOINTERFACE;
+    ((uint32_t (*)(struct object *))o->vtable[1])(o);
+    *out = o;
+    return S_OK;
+}
+
 #define CLIENT_OF_CAPTURE(o) ((struct client *)((char *)(o) - offsetof(struct client, capture)))
 
 static void stop(struct client *c)
@@ -96,12 +105,7 @@ static uint32_t client_release(struct object *o)
 
 static HRESULT client_query(struct object *o, const GUID *iid, void **out)
 {
-    if (!out) return E_POINTER;
-    *out = NULL;
-    if (!same(iid, &IID_IUnknown) && !same(iid, &IID_IAudioClient) && !same(iid, &IID_IAgileObject)) return E_NOINTERFACE;
-    add_ref(o);
-    *out = o;
-    return S_OK;
+    return query(o, iid, &IID_IAudioClient, out);
 }
 
 typedef struct {
@@ -223,13 +227,7 @@ static uint32_t capture_release(struct object *o) { return client_release(&CLIEN
 
 static HRESULT capture_query(struct object *o, const GUID *iid, void **out)
 {
-    if (!out) return E_POINTER;
-    *out = NULL;
-    if (!same(iid, &IID_IUnknown) && !same(iid, &IID_IAudioCaptureClient) && !same(iid, &IID_IAgileObject))
-        return E_NOINTERFACE;
-    capture_add_ref(o);
-    *out = o;
-    return S_OK;
+    return query(o, iid, &IID_IAudioCaptureClient, out);
 }
 
 static HRESULT capture_get_buffer(struct object *o, int16_t **data, uint32_t *frames, uint32_t *flags,
@@ -287,14 +285,7 @@ static HRESULT capture_next_packet_size(struct object *o, uint32_t *frames)
 
 static HRESULT operation_query(struct object *o, const GUID *iid, void **out)
 {
-    if (!out) return E_POINTER;
-    *out = NULL;
-    if (!same(iid, &IID_IUnknown) && !same(iid, &IID_IActivateAudioInterfaceAsyncOperation)
-        && !same(iid, &IID_IAgileObject))
-        return E_NOINTERFACE;
-    add_ref(o);
-    *out = o;
-    return S_OK;
+    return query(o, iid, &IID_IActivateAudioInterfaceAsyncOperation, out);
 }
 
 static uint32_t operation_release(struct object *o)

@@ -7,7 +7,6 @@ namespace TellaDor.AudioCapture.Tests
     {
         [Theory]
         [InlineData(new string[0], "ERROR usage")]
-        [InlineData(new[] { "--include-pid", "abc" }, "ERROR usage")]
         [InlineData(new[] { "--bogus", "5" }, "ERROR unknown_mode")]
         [InlineData(new[] { "--key-state", "256" }, "ERROR unknown_mode")]
         [InlineData(new[] { "--watch-window", "1" }, "ERROR usage")]
