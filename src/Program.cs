@@ -28,9 +28,8 @@ namespace TellaDor.AudioCapture
             long restore;
             if (args.Length == 2 && args[0] == "--restore" && long.TryParse(args[1], out restore))
                 return Windows.Restore(restore);
-            // -1 means the mode did not apply; UpdateSplash.Run itself returns 0, 1 or 2.
-            int updateSplash = args.Length == 2 && args[0] == "--update-splash" ? UpdateSplash.Run(args[1]) : -1;
-            if (updateSplash >= 0) return updateSplash;
+            if (args.Length == 2 && args[0] == "--update-splash")
+                return UpdateSplash.Run(args[1]);
             int key;
             // Virtual-key codes are limited to the range 1 to 255.
             if (args.Length == 2 && args[0] == "--key-state" && int.TryParse(args[1], out key) && key > 0 && key < 256)
@@ -77,9 +76,9 @@ namespace TellaDor.AudioCapture
                 client.Initialize(0, LoopbackFlags, 200_0000, 0, ref format, IntPtr.Zero);
                 client.SetEventHandle(readyEvent);
                 Guid captureIid = typeof(IAudioCaptureClient).GUID;
-                object capture_;
-                client.GetService(ref captureIid, out capture_);
-                capture = (IAudioCaptureClient)capture_;
+                object service;
+                client.GetService(ref captureIid, out service);
+                capture = (IAudioCaptureClient)service;
                 client.Start();
             }
             catch (Exception error)
@@ -87,66 +86,64 @@ namespace TellaDor.AudioCapture
                 return Fail(5, "start " + error.Message);
             }
 
+            var stopped = new ManualResetEventSlim(false);
+            Thread stop = new Thread(() =>
             {
-                var stopped = new ManualResetEventSlim(false);
-                Thread stop = new Thread(() =>
-                {
-                    try
-                    {
-                        Stream input = Console.OpenStandardInput();
-                        byte[] scratch = new byte[64];
-                        // Reads until EOF; input bytes are discarded.
-                        while (input.Read(scratch, 0, scratch.Length) > 0) { } // any EOF ends capture
-                    }
-                    catch (IOException) { }
-                    stopped.Set();
-                }) { IsBackground = true };
-                stop.Start();
-                Console.Error.WriteLine("READY");
-                Stream output = Console.OpenStandardOutput();
-                // Grown when a packet is larger, and never shrunk afterward.
-                byte[] page = new byte[38400]; // 200 ms of 48 kHz 16-bit stereo
                 try
                 {
-                    while (!stopped.IsSet)
-                    {
-                        // Wakes at least every 100 ms so a stop is noticed while no audio arrives.
-                        Native.WaitForSingleObject(readyEvent, 100);
-                        // All packets queued since the last wake are drained, because one event
-                        // can cover several packets.
-                        for (;;)
-                        {
-                            uint packet;
-                            capture.GetNextPacketSize(out packet);
-                            if (packet == 0) break;
-                            IntPtr data;
-                            uint frames;
-                            uint flags;
-                            ulong position, performance;
-                            capture.GetBuffer(out data, out frames, out flags, out position, out performance);
-                            int bytes = (int)frames * BytesPerFrame;
-                            if (bytes > page.Length) page = new byte[bytes];
-                            // Buffers marked silent can hold garbage, so zeros are written in
-                            // their place to keep the stream continuous.
-                            if ((flags & 0x2) != 0) // silent
-                                Array.Clear(page, 0, bytes);
-                            else
-                                Marshal.Copy(data, page, 0, bytes);
-                            // The buffer is released before the write so a slow reader cannot hold
-                            // the engine's buffer.
-                            capture.ReleaseBuffer(frames);
-                            output.Write(page, 0, bytes);
-                        }
-                        output.Flush();
-                    }
+                    Stream input = Console.OpenStandardInput();
+                    byte[] scratch = new byte[64];
+                    // Reads until EOF; input bytes are discarded.
+                    while (input.Read(scratch, 0, scratch.Length) > 0) { } // any EOF ends capture
                 }
                 catch (IOException) { }
-                catch (Exception error)
+                stopped.Set();
+            }) { IsBackground = true };
+            stop.Start();
+            Console.Error.WriteLine("READY");
+            Stream output = Console.OpenStandardOutput();
+            // Grown when a packet is larger, and never shrunk afterward.
+            byte[] page = new byte[38400]; // 200 ms of 48 kHz 16-bit stereo
+            try
+            {
+                while (!stopped.IsSet)
                 {
-                    return Fail(6, "capture " + error.Message);
+                    // Wakes at least every 100 ms so a stop is noticed while no audio arrives.
+                    Native.WaitForSingleObject(readyEvent, 100);
+                    // All packets queued since the last wake are drained, because one event
+                    // can cover several packets.
+                    for (;;)
+                    {
+                        uint packet;
+                        capture.GetNextPacketSize(out packet);
+                        if (packet == 0) break;
+                        IntPtr data;
+                        uint frames;
+                        uint flags;
+                        ulong position, performance;
+                        capture.GetBuffer(out data, out frames, out flags, out position, out performance);
+                        int bytes = (int)frames * BytesPerFrame;
+                        if (bytes > page.Length) page = new byte[bytes];
+                        // Buffers marked silent can hold garbage, so zeros are written in
+                        // their place to keep the stream continuous.
+                        if ((flags & 0x2) != 0) // silent
+                            Array.Clear(page, 0, bytes);
+                        else
+                            Marshal.Copy(data, page, 0, bytes);
+                        // The buffer is released before the write so a slow reader cannot hold
+                        // the engine's buffer.
+                        capture.ReleaseBuffer(frames);
+                        output.Write(page, 0, bytes);
+                    }
+                    output.Flush();
                 }
-                finally { try { client.Stop(); } catch { } }
             }
+            catch (IOException) { }
+            catch (Exception error)
+            {
+                return Fail(6, "capture " + error.Message);
+            }
+            finally { try { client.Stop(); } catch { } }
             return 0;
         }
 
