@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -33,16 +34,14 @@ namespace TellaDor.AudioCapture
             // Without per-monitor awareness the cursor, window and monitor rectangles would come
             // back in scaled coordinates and the ratios sent out would drift on high-DPI screens.
             W.SetProcessDpiAwarenessContext(new IntPtr(-4)); // per-monitor aware v2
+            // A closed or broken stdin ends the whole process, so the host stops the watcher
+            // by closing the pipe.
+            Thread stop = new Thread(() =>
             {
-                // A closed or broken stdin ends the whole process, so the host stops the watcher
-                // by closing the pipe.
-                Thread stop = new Thread(() =>
-                {
-                    try { while (Console.In.Read() != -1) { } } catch { }
-                    Environment.Exit(0);
-                }) { IsBackground = true };
-                stop.Start();
-            }
+                try { while (Console.In.Read() != -1) { } } catch { }
+                Environment.Exit(0);
+            }) { IsBackground = true };
+            stop.Start();
             // READY goes to stderr so stdout carries only JSON frames.
             Console.Error.WriteLine("READY");
 
@@ -51,7 +50,7 @@ namespace TellaDor.AudioCapture
             IntPtr hwnd = new IntPtr(target);
             W.RECT area = default(W.RECT);
             string last = null;
-            var occluders = new System.Collections.Generic.List<W.RECT>();
+            var occluders = new List<W.RECT>();
             long ticks = 0;
             while (true)
             {
@@ -151,9 +150,9 @@ namespace TellaDor.AudioCapture
 
         // Windows of other processes that are excluded from capture and still visibly drawn on this monitor,
         // clipped to the monitor, in screen pixels.
-        private static System.Collections.Generic.List<W.RECT> Blocked(W.RECT area, uint ownPid)
+        private static List<W.RECT> Blocked(W.RECT area, uint ownPid)
         {
-            var found = new System.Collections.Generic.List<W.RECT>();
+            var found = new List<W.RECT>();
             IntPtr foreground = W.GetForegroundWindow();
             int quiet;
             // In the quiet-fullscreen notification state the foreground window is skipped, because
