@@ -61,7 +61,7 @@ namespace TellaDor.AudioCapture
             [DllImport("user32.dll")] private static extern bool ReleaseCapture();
             [DllImport("user32.dll")] private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
-            private readonly Dictionary<string, string> s;
+            private readonly Dictionary<string, string> settings;
             private readonly float scale;
             public bool Failed { get; private set; }
             private readonly Label title = new Label();
@@ -71,7 +71,7 @@ namespace TellaDor.AudioCapture
 
             public SplashForm(Dictionary<string, string> settings)
             {
-                s = settings;
+                this.settings = settings;
                 Text = "TellaDor";
                 FormBorderStyle = FormBorderStyle.None;
                 StartPosition = FormStartPosition.Manual;
@@ -117,15 +117,15 @@ namespace TellaDor.AudioCapture
                 if (!failed) Location = new Point(area.Left + (area.Width - width) / 2, area.Top + (area.Height - height) / 2);
             }
 
-            private string Get(string key) { string value; return s.TryGetValue(key, out value) ? value : ""; }
+            private string Get(string key) { string value; return settings.TryGetValue(key, out value) ? value : ""; }
 
             protected override void OnHandleCreated(EventArgs e)
             {
                 base.OnHandleCreated(e);
-                int dark = 2;
+                int corner = 2;
                 // Attribute 33 is the corner preference, and 2 asks for rounded corners; older
                 // Windows versions ignore it.
-                try { DwmSetWindowAttribute(Handle, 33, ref dark, 4); } catch { }
+                try { DwmSetWindowAttribute(Handle, 33, ref corner, 4); } catch { }
             }
 
             protected override void OnShown(EventArgs e)
@@ -175,7 +175,6 @@ namespace TellaDor.AudioCapture
                         exit = process.ExitCode;
                     }
                 }
-                catch (System.ComponentModel.Win32Exception error) { Log("installer did not start: " + error.Message); exit = -1; }
                 catch (Exception error) { Log("installer did not start: " + error.Message); exit = -1; }
                 Log("installer exit " + exit);
                 // A nonzero exit code or a failed start ends in the failure view.
@@ -199,7 +198,7 @@ namespace TellaDor.AudioCapture
             {
                 // Any UI work is marshaled to the window thread; after the form closes, the call
                 // is ignored.
-                try { if (!IsDisposed) BeginInvoke((Delegate)action); } catch { }
+                try { if (!IsDisposed) BeginInvoke(action); } catch { }
             }
 
             private void Fail()
@@ -280,7 +279,7 @@ namespace TellaDor.AudioCapture
                 Graphics graphics = e.Graphics;
                 graphics.SmoothingMode = SmoothingMode.AntiAlias;
                 graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                graphics.Clear(Color.FromArgb(30, 31, 36));
+                graphics.Clear(Bg);
                 float size = Math.Min(Width, Height);
                 float ringWidth = size * 0.07f, pad = ringWidth / 2 + 1;
                 RectangleF bounds = new RectangleF(pad, pad, size - 2 * pad, size - 2 * pad);
@@ -291,7 +290,7 @@ namespace TellaDor.AudioCapture
                     // The arc head turns once a second while its sweep breathes between 60 and 240
                     // degrees.
                     float head = (float)(seconds * 360 % 360), sweep = (float)(150 + 90 * Math.Sin(seconds * 2.4));
-                    using (Pen arc = new Pen(Color.FromArgb(255, 230, 0), ringWidth) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+                    using (Pen arc = new Pen(Lotus, ringWidth) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                         graphics.DrawArc(arc, bounds, head - 90, sweep);
                 }
                 if (Image != null)
