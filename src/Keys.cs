@@ -34,8 +34,7 @@ namespace TellaDor.AudioCapture
             stop.Start();
 
             bool last = false;
-            // A baseline 0 is written first so the host always has a state; this line is not
-            // flushed until the first change, or until exit.
+            // A baseline 0 is written first so the host always has a state.
             Console.WriteLine("0");
             try
             {
